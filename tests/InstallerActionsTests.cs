@@ -21,7 +21,7 @@ namespace MyInstallerActions.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(ServicePath));
         }
 
-        private static InstallerActions Installer(params string[] parameters) {
+        private static InstallerActions NewInstaller(params string[] parameters) {
             InstallerActions installer = new InstallerActions { Context = new InstallContext() };
             for (int i = 0; i < parameters.Length; i += 2) {
                 installer.Context.Parameters[parameters[i]] = parameters[i + 1];
@@ -41,7 +41,7 @@ namespace MyInstallerActions.Tests
 
         [Fact]
         public void DPAPIEncryptToken_ReturnsNullForEmptyAndUnprotectableBase64Otherwise() {
-            InstallerActions installer = Installer();
+            InstallerActions installer = NewInstaller();
             Assert.Null(installer.DPAPIEncryptToken(null));
             Assert.Null(installer.DPAPIEncryptToken(""));
             Assert.Equal("Tökén-ß-令牌", Decrypt(installer.DPAPIEncryptToken("Tökén-ß-令牌")));
@@ -52,14 +52,14 @@ namespace MyInstallerActions.Tests
             Registry.LocalMachine.DeleteSubKeyTree(RegKeyPath, false);
             File.WriteAllText(ServicePath, "Stopped");
 
-            Installer("TOKEN", "secret-token", "IGNOREUNSAFESERVER", "1", "CLEARSPOOLER", "1").Install(new Hashtable());
+            NewInstaller("TOKEN", "secret-token", "IGNOREUNSAFESERVER", "1", "CLEARSPOOLER", "1").Install(new Hashtable());
             object token = ReadValue("Token");
             Assert.Equal("secret-token", Decrypt(token));
             Assert.Equal("1", ReadValue("IgnoreUnsafeServer"));
             Assert.Equal("1", ReadValue("ClearSpooler"));
             Assert.Equal("Running", File.ReadAllText(ServicePath));
 
-            Installer().Install(new Hashtable());
+            NewInstaller().Install(new Hashtable());
             Assert.Equal(token, ReadValue("Token"));
             Assert.Equal("0", ReadValue("IgnoreUnsafeServer"));
             Assert.Equal("0", ReadValue("ClearSpooler"));
@@ -71,7 +71,7 @@ namespace MyInstallerActions.Tests
             Registry.LocalMachine.DeleteSubKeyTree(RegKeyPath, false);
             File.Delete(ServicePath);
 
-            Assert.Throws<InvalidOperationException>(() => Installer("TOKEN", "secret-token", "CLEARSPOOLER", "1").Install(new Hashtable()));
+            Assert.Throws<InvalidOperationException>(() => NewInstaller("TOKEN", "secret-token", "CLEARSPOOLER", "1").Install(new Hashtable()));
             Assert.Equal("secret-token", Decrypt(ReadValue("Token")));
             Assert.Equal("0", ReadValue("IgnoreUnsafeServer"));
             Assert.Equal("1", ReadValue("ClearSpooler"));
@@ -85,12 +85,12 @@ namespace MyInstallerActions.Tests
                 key.SetValue("ClearSpooler", "1");
             }
 
-            Installer().Uninstall(null);
+            NewInstaller().Uninstall(null);
             Assert.Null(Registry.LocalMachine.OpenSubKey(RegKeyPath));
 
             string logPath = Path.Combine(Path.GetTempPath(), "MyInstallerActionLog.txt");
             string logBefore = File.Exists(logPath) ? File.ReadAllText(logPath) : "";
-            Installer().Uninstall(null);
+            NewInstaller().Uninstall(null);
             string appended = File.ReadAllText(logPath).Substring(logBefore.Length);
             Assert.Contains("Registry key not found on uninstall: HKLM\\" + RegKeyPath, appended);
         }

@@ -1,7 +1,6 @@
 // Stand-in for the Windows Service Control Manager, which Linux lacks: a service is installed when
 // the folder named by SERVICE_CONTROL_PATH holds a file named after it, and that file holds its
 // status (such as "Stopped"). Only what InstallerActions calls is here.
-using System;
 using System.IO;
 using System.Threading;
 
