@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using System.Configuration.Install;
+using System.IO;
 using System.Reflection;
 
 namespace InstallUtil
@@ -14,7 +15,7 @@ namespace InstallUtil
             string assemblyPath = null;
             InstallContext context = new InstallContext();
             foreach (string arg in args) {
-                if (!arg.StartsWith("/") && !arg.StartsWith("-")) {
+                if (File.Exists(arg) || (!arg.StartsWith("/") && !arg.StartsWith("-"))) {
                     assemblyPath = arg;
                     continue;
                 }

@@ -117,15 +117,15 @@ namespace MyInstallerActions
             string serviceName = "BigLanService";
             // Runs outside the try, so a missing service or a start timeout throws without being
             // written to the log file.
-            ServiceController sc = new ServiceController(serviceName);
-
-            // Check if the service is already running
-            if (sc.Status != ServiceControllerStatus.Running) {
-                // Start the service
-                sc.Start();
-                // Throws System.ServiceProcess.TimeoutException if the service is not running
-                // within 30 seconds.
-                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30)); // Wait for up to 30 seconds
+            using (ServiceController sc = new ServiceController(serviceName)) {
+                // Check if the service is already running
+                if (sc.Status != ServiceControllerStatus.Running) {
+                    // Start the service
+                    sc.Start();
+                    // Throws System.ServiceProcess.TimeoutException if the service is not running
+                    // within 30 seconds.
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30)); // Wait for up to 30 seconds
+                }
             }
         }
 
@@ -138,7 +138,7 @@ namespace MyInstallerActions
                 string regKeyPath = @"SOFTWARE\BigLanService";
 
                 // Open HKEY_LOCAL_MACHINE and delete the entire key
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) {
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default)) {
                     using (RegistryKey subKey = baseKey.OpenSubKey(regKeyPath)) {
                         if (subKey != null) {
                             // Deletes Token, both flags and any other values or subkeys under the

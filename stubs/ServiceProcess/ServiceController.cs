@@ -1,6 +1,7 @@
 // Stand-in for the Windows Service Control Manager, which Linux lacks: a service is installed when
 // the folder named by SERVICE_CONTROL_PATH holds a file named after it, and that file holds its
 // status (such as "Stopped"). Only what InstallerActions calls is here.
+using System.ComponentModel;
 using System.IO;
 using System.Threading;
 
@@ -17,7 +18,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         private readonly string statusPath;
 
